@@ -98,7 +98,9 @@ namespace YT4KDownloader
         public void downloadCancel()
         {
             try {
-                downloadExec.process.Kill();
+                //暂停的任务进程已退出：清掉暂停标志，isDone才会结束并释放进程，触发下面的清理
+                downloadExec.isPause = false;
+                downloadExec.kill();
                 downloadExec.process.Disposed += delegate(object s, EventArgs o) {
                     
                     deleteCacheFile();
@@ -115,7 +117,7 @@ namespace YT4KDownloader
 
         public void deleteCacheFile()
         {
-            String videoName = _videoTitle.Split('.')[0];
+            String videoName = System.IO.Path.GetFileNameWithoutExtension(_videoTitle);
             string[] files = Directory.GetFiles(_storePath);
             String shortStr;
             foreach(String f in files)

@@ -230,9 +230,10 @@ namespace YT4KDownloader
                     UnfinishTasks.saveUnfinishTasks(tasks);
                     removeOneDownloadTaskShow(item._idName);
                 }
-                else
+                else if (item.downloadExec.isPause)
                 {
-                    taskProcessingCount--;
+                    //暂停时已经减过1，任务结束移除时还会再减1，这里补回
+                    taskProcessingCount++;
                 }
                 item.downloadCancel();
             };
@@ -701,10 +702,14 @@ namespace YT4KDownloader
 
 
 
+        //上一次生成的时间戳，同一秒内添加的任务依次加1，保证标识不重复
+        private static long lastTimeStamp = 0;
+
         public static String GetTimeStamp()
         {
             TimeSpan ts = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            return "yt" + Convert.ToInt64(ts.TotalSeconds).ToString();//获取精确到 秒 的时间戳
+            lastTimeStamp = Math.Max(lastTimeStamp + 1, Convert.ToInt64(ts.TotalSeconds));
+            return "yt" + lastTimeStamp.ToString();//获取精确到 秒 的时间戳
         }
 
 

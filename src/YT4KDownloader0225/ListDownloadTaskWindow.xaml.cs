@@ -34,6 +34,8 @@ namespace YT4KDownloader
         List<String> lines;
 
         List<String> args;
+        //MainWindow传进来的参数（代理），每次开始下载都从它重新生成参数
+        List<String> startArgs;
         
         public execYoutubedl downloadExec;
 
@@ -43,7 +45,7 @@ namespace YT4KDownloader
 
             taskState = TaskState.NotStart;
             lines = new List<String>();
-            this.args = args;
+            this.startArgs = args;
 
             this.Loaded += (s, e) => {
                 initHeight = this.Height;
@@ -131,6 +133,7 @@ namespace YT4KDownloader
 
         private void startDownload()
         {
+            this.args = new List<String>(this.startArgs);
             String ffmpgepath = this.getffmpegExec();
 
             args.Add("--ffmpeg-location");

@@ -353,8 +353,11 @@ namespace YT4KDownloader
                 return "0";
             }
 
+            //数字按小数解析，再统一换算成KiB，大小才能比较
             StringBuilder stbuilder = new StringBuilder(s);
-            String r = stbuilder.Replace(".", "").Replace("iB", "").Replace("K", "0").Replace("M", "00").Replace("G", "000").ToString();
+            double number = Convert.ToDouble(stbuilder.Replace("iB", "").Replace("K", "").Replace("M", "").Replace("G", "").ToString(), System.Globalization.CultureInfo.InvariantCulture);
+            long unit = s.EndsWith("GiB") ? 1024 * 1024 : (s.EndsWith("MiB") ? 1024 : 1);
+            String r = Convert.ToInt64(number * unit).ToString();
             return r;
         }
 
