@@ -96,9 +96,9 @@ namespace YT4KDownloader
                         previewW.Show();
                     } else {
                         // 如果没有用户选择过，则匹配fixFcodes准备下载
-                        // 首先解析GetFormats_c这个格式队列
+                        // 首先解析GetFormats这个格式队列
                         List<FormatModel> formats = new List<FormatModel>();
-                        GetFormats_c(formatLines, formats);
+                        GetFormats(formatLines, formats);
                         // 然后看formats有没有和fixFcodes匹配的索引，存在则开始下载，不存在则报提示用户手动选择
                         String thisFcodeStr = (_parent as MainWindow).fixFcodes;
                             // 确定每一个输入的索引编号是否存在
@@ -142,7 +142,7 @@ namespace YT4KDownloader
             }
         }
 
-        private void GetFormats_c(List<string> formatLines, List<FormatModel> formats)
+        private void GetFormats(List<string> formatLines, List<FormatModel> formats)
         {
 
             foreach (string item in formatLines)

@@ -134,10 +134,10 @@ namespace YT4KDownloader
         private void startDownload()
         {
             this.args = new List<String>(this.startArgs);
-            String ffmpgepath = this.getffmpegExec();
+            String ffmpegPath = this.getffmpegExec();
 
             args.Add("--ffmpeg-location");
-            args.Add(ffmpgepath);
+            args.Add(ffmpegPath);
 
             if(checkbox_dec.IsChecked ?? false)
             {

@@ -409,22 +409,22 @@ namespace YT4KDownloader
 
                 if (!String.IsNullOrEmpty(TextBoxProxyUser.Text))
                 {
-                    String httpHader = null;
+                    String proxyScheme = null;
                     if (proxyServer.StartsWith("https://"))
-                        httpHader = "https://";
+                        proxyScheme = "https://";
                     if (proxyServer.StartsWith("http://"))
-                        httpHader = "http://";
-                    if (httpHader != null)
+                        proxyScheme = "http://";
+                    if (proxyScheme != null)
                     {
 
                         sb = new StringBuilder("");
-                        String[] str2 = proxyServer.Split('/');
-                        sb.Append(httpHader);
+                        String[] serverParts = proxyServer.Split('/');
+                        sb.Append(proxyScheme);
                         sb.Append(TextBoxProxyUser.Text);
                         sb.Append(":");
                         sb.Append(TextBoxProxyPassword.Text);
                         sb.Append("@");
-                        sb.Append(str2[2]);
+                        sb.Append(serverParts[2]);
                         sb.Append(":");
                         sb.Append(TextBoxProxyPort.Text);
 
@@ -432,8 +432,8 @@ namespace YT4KDownloader
                     else
                     {
                         sb = new StringBuilder("");
-                        httpHader = "http://";
-                        sb.Append(httpHader);
+                        proxyScheme = "http://";
+                        sb.Append(proxyScheme);
                         sb.Append(TextBoxProxyUser.Text);
                         sb.Append(":");
                         sb.Append(TextBoxProxyPassword.Text);
@@ -794,7 +794,7 @@ namespace YT4KDownloader
         /// </summary>
         /// <param name="sender">触发源</param>
         /// <param name="e">路由事件信息</param>
-        private void fixFoces_Button_Click(object sender, RoutedEventArgs e)
+        private void fixFcodes_Button_Click(object sender, RoutedEventArgs e)
         {
 
             isFixFcodes = true;

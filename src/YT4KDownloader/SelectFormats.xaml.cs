@@ -131,7 +131,7 @@ namespace YT4KDownloader
                 }
             };
 
-            this.customSwlect.Checked += (object s, RoutedEventArgs e) =>
+            this.customSelect.Checked += (object s, RoutedEventArgs e) =>
             {
                 this.FormatScroll.IsEnabled = true;
                 this.SelectDigest.Content = "";
@@ -144,7 +144,7 @@ namespace YT4KDownloader
                 }
             };
 
-            this.customSwlect.Unchecked += (object s, RoutedEventArgs e) =>
+            this.customSelect.Unchecked += (object s, RoutedEventArgs e) =>
             {
                 this.FormatScroll.IsEnabled = false;
                 this.SelectDigest.Content = "";
@@ -520,7 +520,7 @@ namespace YT4KDownloader
 
             if (this._parent != null)
             {
-                var _pa = this._parent as MainWindow;
+                var mainWindow = this._parent as MainWindow;
 
                 String formatsStr = "";
                 if (selectFormats.Count == 2)
@@ -548,13 +548,13 @@ namespace YT4KDownloader
                     formatsStr = selectFormats[0].formatCode;
                 }
 
-                if (_pa.isFixFcodes == true && _pa.fixFcodes == null)
+                if (mainWindow.isFixFcodes == true && mainWindow.fixFcodes == null)
                 {
-                    _pa.fixFcodes = formatsStr;
+                    mainWindow.fixFcodes = formatsStr;
                 }
 
-                _pa.subtitleOp = subtitleOp;
-                _pa.explictAddOneDownloadTask(this._videoUrl, formatsStr, this._videoTitle, this._formatDigest, subtitleOp, sortExt);
+                mainWindow.subtitleOp = subtitleOp;
+                mainWindow.explictAddOneDownloadTask(this._videoUrl, formatsStr, this._videoTitle, this._formatDigest, subtitleOp, sortExt);
             }
         }
     }
