@@ -69,8 +69,7 @@ namespace YT4KDownloader
 
         public void downloadStart()
         {
-            Button p = taskInfo.pauseButton;
-            p.Content = "暂停";
+            taskInfo.pauseButton.Content = "暂停";
             isStarted = true;
             downloadExec.isStarted = true;
             downloadExec.exec(_outLineProcessor, _errorOutLineProcessor , _storePath);
@@ -79,8 +78,7 @@ namespace YT4KDownloader
 
         public void downloadContinue()
         {
-            Button p = taskInfo.pauseButton;
-            p.Content = "暂停";
+            taskInfo.pauseButton.Content = "暂停";
             downloadExec.isPause = false;
             downloadExec = new execYoutubedl(_continueArgs);
             downloadExec.exec(OutLineProcessor, _errorOutLineProcessor , _continueStorePath);
@@ -89,8 +87,7 @@ namespace YT4KDownloader
 
         public void downloadPause()
         {
-            Button p = taskInfo.pauseButton;
-            p.Content = "继续";
+            taskInfo.pauseButton.Content = "继续";
             downloadExec.isPause = true;
             downloadExec.process.Kill();
         }

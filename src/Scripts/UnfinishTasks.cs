@@ -25,7 +25,6 @@ namespace YT4KDownloader
 
         public static List<OneTask> readUnfinishTasks()
         {
-            List<OneTask> temp = new List<OneTask>();
             if (File.Exists(".\\unfinishTasks.dat" ))
             {
                 FileInfo info = new FileInfo(".\\unfinishTasks.dat");
@@ -39,7 +38,7 @@ namespace YT4KDownloader
                     return ut.tasks;
                 }
             }
-            return temp;
+            return new List<OneTask>();
             
         }
 

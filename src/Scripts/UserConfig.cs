@@ -27,14 +27,8 @@ namespace YT4KDownloader
         public void saveData()
         {
             FileStream fs = new FileStream(".\\userConfig.dat", FileMode.Create);
-            UserConfig uc = new UserConfig();
-            uc.storePath = storePath;
-            uc.proxy = proxy;
-            uc.proxyPort = proxyPort;
-            uc.proxyUser = proxyUser;
-            uc.proxyPwd = proxyPwd;
             DataContractSerializer serializer = new DataContractSerializer(typeof(UserConfig));
-            serializer.WriteObject(fs, uc);
+            serializer.WriteObject(fs, this);
             fs.Dispose();
             fs.Close();
 
@@ -51,8 +45,7 @@ namespace YT4KDownloader
                 fs.Close();
                 return u;
             } else {
-                UserConfig uc = new UserConfig();
-                return uc;
+                return new UserConfig();
             }
         }
 

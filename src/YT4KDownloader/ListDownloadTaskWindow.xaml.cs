@@ -102,8 +102,7 @@ namespace YT4KDownloader
                 string filename = Path.GetFileName(file);
                 if (filename.EndsWith("ffmpeg.exe"))
                 {
-                    string fullName = file;
-                    return fullName;
+                    return file;
                 }
             }
             return null;
@@ -116,7 +115,7 @@ namespace YT4KDownloader
                 Console.WriteLine(outLine.Data);
                 String line = outLine.Data;
 
-                if ((line.Replace(" ", "")).StartsWith("WARNING"))
+                if (line.Replace(" ", "").StartsWith("WARNING"))
                 {
                     return;
                 }
@@ -220,8 +219,7 @@ namespace YT4KDownloader
 
         private String getSpecifiedStringInStringLine(String line, String regexStr)
         {
-            Regex R = new Regex(regexStr);
-            return R.Match(line).Value;
+            return Regex.Match(line, regexStr).Value;
         }
 
         private void OutLineProcessor(object sendingProcess, DataReceivedEventArgs outLine)

@@ -12,14 +12,13 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using System.Windows.Markup;
 namespace YT4KDownloader
 {
     public delegate void OutLineProcessor(Object sendingProcess, DataReceivedEventArgs outLine);
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : Window, IComponentConnector
+    public partial class MainWindow : Window
     {
         //下载任务List
         private List<DownloadTask> downloadTaskList;
@@ -80,7 +79,7 @@ namespace YT4KDownloader
                     }
                     taskProcessingLimit = num;
                 }
-                catch (System.FormatException msg)
+                catch (System.FormatException)
                 {
                     MessageBox.Show("请输入数字，范围1-6", "提示");
                     ParallelTaskCountTextBox.Text = "1";
@@ -208,8 +207,7 @@ namespace YT4KDownloader
                 DownloadTask item = info.downloadTaskRef as DownloadTask;
                 if (!item.isStarted)
                 {
-                    bool flag = downloadTaskList.Remove(item);
-                    if (flag == true)
+                    if (downloadTaskList.Remove(item))
                     {
                         Console.WriteLine("取消还没开始的任务成功");
                     }

@@ -121,7 +121,7 @@ namespace YT4KDownloader
                     CheckBox checkbox = fm.checkBoxRef as CheckBox;
                     if (checkbox.IsChecked == false)
                     {
-                        (fm.checkBoxRef as CheckBox).IsChecked = true;
+                        checkbox.IsChecked = true;
                     }
                     else
                     {
@@ -293,8 +293,7 @@ namespace YT4KDownloader
 
         private String getSpecifiedStringInStringLine(String line, String regexStr)
         {
-            Regex R = new Regex(regexStr);
-            return R.Match(line).Value;
+            return Regex.Match(line, regexStr).Value;
         }
 
         private void GetFormats(List<String> formatLines)
@@ -340,8 +339,7 @@ namespace YT4KDownloader
                 String width = arr[0];
                 String height = arr[1];
 
-                long r = Convert.ToInt64(width) * Convert.ToInt64(height);
-                return r;
+                return Convert.ToInt64(width) * Convert.ToInt64(height);
             }
             return 0;
         }
@@ -357,32 +355,17 @@ namespace YT4KDownloader
             StringBuilder stbuilder = new StringBuilder(s);
             double number = Convert.ToDouble(stbuilder.Replace("iB", "").Replace("K", "").Replace("M", "").Replace("G", "").ToString(), System.Globalization.CultureInfo.InvariantCulture);
             long unit = s.EndsWith("GiB") ? 1024 * 1024 : (s.EndsWith("MiB") ? 1024 : 1);
-            String r = Convert.ToInt64(number * unit).ToString();
-            return r;
+            return Convert.ToInt64(number * unit).ToString();
         }
 
         private FormatModel getExtremeFormatModel(List<FormatModel> mp4s, List<FormatModel> webms)
         {
-            FormatModel max_mp4 = mp4s.OrderBy(i => {
-                String resolution = i.formatResolution;
-                return this.quantizationResolution(resolution);
-            })
-            .ThenBy(i =>
-            {
-                String size = i.size;
-                return Convert.ToInt64(this.preprocessSizeString(size));
-            })
+            FormatModel max_mp4 = mp4s.OrderBy(i => this.quantizationResolution(i.formatResolution))
+            .ThenBy(i => Convert.ToInt64(this.preprocessSizeString(i.size)))
             .LastOrDefault();
 
-            FormatModel max_webm = webms.OrderBy(i => {
-                String resolution = i.formatResolution;
-                return this.quantizationResolution(resolution);
-            })
-            .ThenBy(i =>
-            {
-                String size = i.size;
-                return Convert.ToInt64(this.preprocessSizeString(size));
-            })
+            FormatModel max_webm = webms.OrderBy(i => this.quantizationResolution(i.formatResolution))
+            .ThenBy(i => Convert.ToInt64(this.preprocessSizeString(i.size)))
             .LastOrDefault();
 
             if (max_mp4 != null && max_webm != null)
